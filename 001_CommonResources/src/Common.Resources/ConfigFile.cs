@@ -140,14 +140,14 @@ namespace Common.Resources {
                 this.parseValue = parseValue;
                 this.valueToString = valueToString;
 
-                if (node.Value != "null") {
+                if (node.Value != "null" && node.Value.Length > 0) {
                     parseValue(node.Value);
                 }
             }
 
 
             public override T Value {
-                get => node.Value == "null" ? default : parseValue(node.Value);
+                get => node.Value == "null" ? default : node.Value.Length == 0 ? GetDefaultValue<T>() : parseValue(node.Value);
 
                 set {
                     var str = value == null ? "null" : valueToString(value);

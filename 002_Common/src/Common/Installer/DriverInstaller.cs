@@ -20,7 +20,7 @@ namespace Common.Installer
             get
             {
                 var path = Assembly.GetExecutingAssembly().Location;
-                path = Path.Combine(path.Substring(0, path.LastIndexOf("\\", StringComparison.InvariantCulture)), "Drivers");
+                path = Path.Combine(Path.GetDirectoryName(path), "Drivers");
                 if (!Directory.Exists(path)) throw new IOException("driver root path does not exist: " + path);
                 return new DirectoryInfo(path);
             }
