@@ -5,7 +5,7 @@
 # The current directory of the run is a stand-in Windows folder, stubs/bin/Windows (INF/ and shutdown.exe).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
-dotnet build "$here/../Common.slnx" -v q -nologo >/dev/null
+dotnet build "$here/../Common.slnx" -v q -nologo
 bin=net48
 common="$here/../002_Common/src/Common/bin/Debug/$bin"
 windows="$here/bin/Windows"

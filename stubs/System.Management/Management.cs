@@ -1,7 +1,6 @@
 // Stand-in for the WMI part of System.Management, which Mono does not implement: only what
 // BoardInfo.GetCurrent calls, in the framework's signatures. Win32_BaseBoard is read from the
 // Linux DMI table (/sys/class/dmi/id, or the folder that DMI_ID_DIR names); Product is board_name.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
