@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using Common.Installer;
 using Common.Resources;
 using Xunit;
@@ -169,7 +170,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void ExecThrowsWhenTheProcessFailsOrWritesErrors()
+        public async Task ExecThrowsWhenTheProcessFailsOrWritesErrors()
         {
             var sh = new FileInfo("/bin/sh");
             DriverInstallerApi.Exec(sh, "sh failed", "-c", "echo \"quoted\" out");
@@ -183,6 +184,14 @@ namespace Common.Tests
 
             e = Assert.Throws<ProcessExecutionException>(() => DriverInstallerApi.Exec(sh, "sh failed", "-c", "echo err >&2"));
             Assert.Equal("sh failed:\nerrors:\nerr", e.Message);
+
+            // more output than a pipe holds, on both streams
+            var full = Task.Run(() => Assert.Throws<ProcessExecutionException>(() => DriverInstallerApi.Exec(sh, "sh failed",
+                "-c", "head -c 100000 /dev/zero | tr '\\0' o; head -c 100000 /dev/zero | tr '\\0' e >&2")));
+            Assert.Same(full, await Task.WhenAny(full, Task.Delay(TimeSpan.FromSeconds(30))));
+            e = await full;
+            Assert.Equal(new string('o', 100000), e.Stdout);
+            Assert.Equal(new string('e', 100000), e.Stderr);
         }
     }
 }

@@ -40,13 +40,16 @@ namespace Common.Installer
                 }
             };
             proc.Start();
+            // read both streams while the process runs, so that it never blocks on a full pipe
+            var outputTask = proc.StandardOutput.ReadToEndAsync();
+            var errorTask = proc.StandardError.ReadToEndAsync();
             proc.WaitForExit();
 
             //print output
-            string output = proc.StandardOutput.ReadToEnd().Trim();
+            string output = outputTask.Result.Trim();
             output = output.Replace("\r\n", "\n").Replace("\n\n", "\n");
             if (output.Length > 0) Console.WriteLine(output);
-            string error = proc.StandardError.ReadToEnd().Trim();
+            string error = errorTask.Result.Trim();
             if (error.Length > 0) Console.WriteLine(error);
 
             var exitCode = proc.ExitCode;
