@@ -42,9 +42,9 @@ namespace Common.Installer
             foreach (ManagementBaseObject mgmtObj in new ManagementObjectSearcher(new SelectQuery("Win32_BaseBoard")).Get())
             {
                 realName = (string) mgmtObj["Product"] ?? "<unknown>";
-                foreach (BoardInfo know in AllBoards)
+                foreach (BoardInfo knownBoard in AllBoards)
                 {
-                    if (realName.StartsWith(know.Name)) return know;
+                    if (realName.StartsWith(knownBoard.Name)) return knownBoard;
                 }
             }
 
