@@ -77,17 +77,18 @@ namespace Common.Installer
                         ret.ClassGuid = Guid.Parse(kv.Value);
                         break;
                     }
-                    case var desc when desc.Equals("DESCRIPTION"):
+                    case "DESCRIPTION":
                     {
                         ret.Description = kv.Value;
                         break;
                     }
-                    case var mfg when mfg.Equals("MFGNAME") || mfg.Equals("ManufacturerName"):
+                    case "MFGNAME":
+                    case "ManufacturerName":
                     {
                         ret.Manufacturer = kv.Value;
                         break;
                     }
-                    case var driverName when driverName.Equals("DriverVer"):
+                    case "DriverVer":
                     {
                         var verIndex = kv.Value.LastIndexOf(',');
                         if (verIndex >= 0)
