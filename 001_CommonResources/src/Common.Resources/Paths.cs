@@ -18,24 +18,22 @@ namespace Common.Resources {
         public DirectoryInfo LogDirectory { get; }
 
         public Paths(string programName) {
-            {
-                ProgramName = programName ?? "";
+            ProgramName = programName ?? "";
 
-                if (ProgramName.Length == 0) {
-                    InstallDirectory = new DirectoryInfo(".");
-                    SMCSDirectory = InstallDirectory;
+            if (ProgramName.Length == 0) {
+                InstallDirectory = new DirectoryInfo(".");
+                SMCSDirectory = InstallDirectory;
 
-                    ConfigDirectory = InstallDirectory;
-                    LogDirectory = InstallDirectory;
-                    return;
-                }
-
-                var self = new FileInfo(typeof(Paths).Assembly.Location);
-                InstallDirectory = CheckExists(self.Directory);
-                SMCSDirectory = new DirectoryInfo(Path.Combine(InstallDirectory.FullName, "SMCS"));
-
-                IsInstalled = ProgramDirs.Any(dir => Path.GetFullPath(self.FullName).StartsWith(dir));
+                ConfigDirectory = InstallDirectory;
+                LogDirectory = InstallDirectory;
+                return;
             }
+
+            var self = new FileInfo(typeof(Paths).Assembly.Location);
+            InstallDirectory = CheckExists(self.Directory);
+            SMCSDirectory = new DirectoryInfo(Path.Combine(InstallDirectory.FullName, "SMCS"));
+
+            IsInstalled = ProgramDirs.Any(dir => Path.GetFullPath(self.FullName).StartsWith(dir));
 
             var configDir = new DirectoryInfo(Path.Combine(InstallDirectory.FullName, "Configuration"));
 
