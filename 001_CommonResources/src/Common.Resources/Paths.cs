@@ -80,8 +80,8 @@ namespace Common.Resources {
 
             Directory.CreateDirectory(dest.FullName);
 
-            foreach (var tmp in src.GetFileSystemInfos()) {
-                switch (tmp) {
+            foreach (var entry in src.GetFileSystemInfos()) {
+                switch (entry) {
                     case FileInfo file:
                         File.Copy(file.FullName, Path.Combine(dest.FullName, file.Name), overwrite);
                         break;
